@@ -176,7 +176,7 @@ namespace BelnoRel.DLMS {
         /// </summary>
         private void mac_connect()
         {
-            if (Media == RSMediaType.RS1_RS485_RS232)
+            if (Media == RSMediaType.Local)
             {
                 this.Serial.Close();
                 this.Serial.Open();
@@ -195,7 +195,7 @@ namespace BelnoRel.DLMS {
         /// </summary>
         private void mac_disconnect()
         {
-            if (Media == RSMediaType.RS1_RS485_RS232)
+            if (Media == RSMediaType.Local)
             {
                 this.Serial.Close();
             }
@@ -217,7 +217,7 @@ namespace BelnoRel.DLMS {
         /// <param name="len"></param>
         private void mac_send(byte[] buf, int len)
         {
-            if (Media == RSMediaType.RS1_RS485_RS232)
+            if (Media == RSMediaType.Local)
             {
                 this.Serial.Write(buf, 0, len);
             }
@@ -240,7 +240,7 @@ namespace BelnoRel.DLMS {
             {
                 return 0;
             }
-            if (Media == RSMediaType.RS1_RS485_RS232)
+            if (Media == RSMediaType.Local)
             {
                 return this.Serial.Read(buf, offest, Math.Min(this.Serial.BytesToRead, room));
             }
@@ -351,13 +351,13 @@ namespace BelnoRel.DLMS {
         private void link_connect()
         {
             this.mac_connect();
-            if (Media == RSMediaType.RS1_RS485_RS232)//串口协议
+            if (Media == RSMediaType.Local)//串口协议
             {
                 this.link_hdlc_connect();
             }
             else//比较复杂
             {
-                if (Interface == RSInterfaceType.IEC62056_46)
+                if (Interface == RSInterfaceType.HDLC)
                 {
                     this.link_hdlc_connect();
                 }
@@ -377,7 +377,7 @@ namespace BelnoRel.DLMS {
             Array.Clear(this.m_linkTX, 0, this.m_linkTX.Length);
             Array.Clear(this.m_linkRX, 0, this.m_linkRX.Length);
 
-            if (Interface == RSInterfaceType.IEC62056_46)
+            if (Interface == RSInterfaceType.HDLC)
             {
                 return hdlc();
             }
@@ -536,13 +536,13 @@ namespace BelnoRel.DLMS {
                 {
                     return;
                 }
-                if (Media == RSMediaType.RS1_RS485_RS232)//串口协议
+                if (Media == RSMediaType.Local)//串口协议
                 {
                     link_hdlc_disconnect();
                 }
                 else//比较复杂
                 {
-                    if (Interface == RSInterfaceType.IEC62056_46)
+                    if (Interface == RSInterfaceType.HDLC)
                     {
                         link_hdlc_disconnect();
                     }
@@ -570,8 +570,13 @@ namespace BelnoRel.DLMS {
                 Array.Clear(this.m_apduRX, 0, this.m_apduRX.Length);
                 if (Authentioation == RSAuthenLevel.Low)
                 {
-                    Buffer.BlockCopy(Encoding.ASCII.GetBytes( //初始化request apdu
-                        ""), 0, this.m_apduTX, 0, 26);
+                    Buffer.BlockCopy(new byte[] { //初始化request apdu
+                        0x60,0x36,0xA1,0x09,0x06
+                        ,0x07,0x60,0x85,0x74,0x05
+                        ,0x08,0x01,0x01,0x8A,0x02
+                        ,0x07,0x80,0x8B,0x07,0x60
+                        ,0x85,0x74,0x05,0x08,0x02
+                        ,0x01}, 0, this.m_apduTX, 0, 26);
                     len = 26;
                     plen = Password.Length;
                     len = len + 18 + 4 + plen;
@@ -581,13 +586,21 @@ namespace BelnoRel.DLMS {
                     this.m_apduTX[28] = 0x80;
                     this.m_apduTX[29] = (byte)(plen);
                     Buffer.BlockCopy(Encoding.ASCII.GetBytes(Password), 0, this.m_apduTX, 30, plen);
-                    Buffer.BlockCopy(Encoding.ASCII.GetBytes(
-                        ""), 0, this.m_apduTX, 30 + plen, 18);
+                    Buffer.BlockCopy(new byte[] {
+                        0xBE,0x10,0x04,0x0E,0x01
+                        ,0x00,0x00,0x00,0x06,0x5F
+                        ,0x1F,0x04,0x00,0x00,0x7E
+                        ,0x1F,0xff,0xff}, 0, this.m_apduTX, 30 + plen, 18);
                 }
                 else if (Authentioation == RSAuthenLevel.High)
                 {
-                    Buffer.BlockCopy(Encoding.ASCII.GetBytes( //初始化request apdu
-                        ""), 0, this.m_apduTX, 0, 26);
+                    Buffer.BlockCopy(new byte[] { //初始化request apdu
+                        0x60,0x36,0xA1,0x09,0x06
+                        ,0x07,0x60,0x85,0x74,0x05
+                        ,0x08,0x01,0x01,0x8A,0x02
+                        ,0x07,0x80,0x8B,0x07,0x60
+                        ,0x85,0x74,0x05,0x08,0x02
+                        ,0x02}, 0, this.m_apduTX, 0, 26);
                     len = 26;
                     plen = Password.Length;
                     len = len + 18 + 4 + plen;
@@ -597,8 +610,11 @@ namespace BelnoRel.DLMS {
                     this.m_apduTX[28] = 0x80;
                     this.m_apduTX[29] = (byte)(plen);
                     Buffer.BlockCopy(Encoding.ASCII.GetBytes(Password), 0, this.m_apduTX, 30, plen);
-                    Buffer.BlockCopy(Encoding.ASCII.GetBytes(
-                        ""), 0, this.m_apduTX, 30 + plen, 18);
+                    Buffer.BlockCopy(new byte[] {
+                        0xBE,0x10,0x04,0x0E,0x01
+                        ,0x00,0x00,0x00,0x06,0x5F
+                        ,0x1F,0x04,0x00,0x00,0x7E
+                        ,0x1F,0xff,0xff}, 0, this.m_apduTX, 30 + plen, 18);
                 }
                 else//None
                 {
@@ -675,6 +691,7 @@ namespace BelnoRel.DLMS {
         /// </summary>
         public void CosemRelese()
         {
+            this.m_working = true;
             try
             {
                 link_disconnect();

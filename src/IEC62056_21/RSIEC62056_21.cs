@@ -7,28 +7,6 @@ using System.ComponentModel;
 namespace BelnoRel.IEC62056_21
 {
     /// <summary>
-    /// 通讯时事件显示的消息格式
-    /// </summary>
-    public enum RSEventMsgFormat
-    {   /// <summary>
-        /// Ascii格式
-        /// </summary>
-        Ascii_Format,
-        /// <summary>
-        /// 16进制格式
-        /// </summary>
-        Hex_Format,
-        /// <summary>
-        /// 标准协议格式
-        /// </summary>
-        Ascii
-    };
-
-
-    public delegate void RSIEC62056_21_CommHandler(object sender,string msg,bool sended);
-    public delegate void RSIEC62056_21_DataGroupHandler(object sender,string datagroup);
-
-    /// <summary>
     /// 实现IEC62056_21协议的部分功能，主要用于本公司射频チP卡能表的通讯
     /// </summary>
     public class RSIEC62056_21 : System.ComponentModel.Component
