@@ -42,12 +42,6 @@ namespace Meters
             SendText(start + body + end + Bcc(body + end));
         }
 
-        public override void Reset()
-        {
-            base.Reset();
-            m_blocks.Clear();
-        }
-
         protected override void Process()
         {
             while (Rx.Count > 0)
