@@ -149,6 +149,7 @@ namespace BelnoRel.Tests
         public void HdlcOverTcpGetsASegmentedProfileAndReleases()
         {
             RSDLMS dlms = Net(false);
+            dlms.PhysicalAddr = 1000;
             Assert.True(dlms.CosemOpen(), dlms.LastErrorMsg);
             RSCosemData profile = Get(dlms, 7, DlmsMeter.ShortProfile);
             Assert.Equal(7, profile.ArrayValue.Count);
@@ -199,8 +200,10 @@ namespace BelnoRel.Tests
 
             dlms.Port = m_host.Port;
             Assert.True(dlms.CosemOpen(), dlms.LastErrorMsg);
-            Assert.False(dlms.CosemGet(Obj(3, "1.0.2.8.0.255", 2)));
+            RSCosemObject unknown = Obj(3, "1.0.2.8.0.255", 2);
+            Assert.False(dlms.CosemGet(unknown));
             Assert.StartsWith("COSEM GET responsed failed", dlms.LastErrorMsg);
+            Assert.Equal(4, unknown.AccessResult);
         }
 
         [Fact]

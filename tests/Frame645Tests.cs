@@ -1,3 +1,4 @@
+using System.Linq;
 using BelnoRel.DLT645;
 using Xunit;
 
@@ -28,6 +29,11 @@ namespace BelnoRel.Tests
             Assert.Equal("123456789012", rx.Address);
             Assert.Equal(0x11, rx.CtrlWord);
             Assert.Equal("00 01 02 F0", rx.GetDataString());
+
+            byte[] at = new byte[64];
+            Assert.Equal(len, tx.ToBuffer(at, 3));
+            Assert.Equal(buf.Take(len), at.Skip(3).Take(len));
+            Assert.Equal(5, rx.ToFrame(at, 3, len));
 
             buf[len - 2]++;
             Assert.Equal(-1, new RSFrame645().ToFrame(buf, 0, len));

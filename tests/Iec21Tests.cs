@@ -56,10 +56,10 @@ namespace BelnoRel.Tests
             {
                 m_iec.Password = "00000000";
                 Assert.True(m_iec.ProgBegin());
-                Assert.True(m_iec.ProgRead("1.8.0()", ref value));
+                Assert.True(m_iec.ProgRead(" 1.8.0()", ref value));
                 Assert.Equal(STX + "1.8.0(012345.6*kWh)" + ETX, value);
 
-                Assert.True(m_iec.ProgWrite("32.7.0(231.0*V)"));
+                Assert.True(m_iec.ProgWrite(" 32.7.0(231.0*V)"));
                 Assert.True(m_iec.ProgRead("32.7.0()", ref value));
                 Assert.Equal(STX + "32.7.0(231.0*V)" + ETX, value);
 

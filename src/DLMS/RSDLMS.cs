@@ -753,10 +753,10 @@ namespace BelnoRel.DLMS {
                 {
                     if (this.m_apduRX[3] != 0x00)
                     {
-                        cosem.AccessResult = this.m_apduRX[3];
+                        cosem.AccessResult = this.m_apduRX[4];
                         cosem.DataRegionLen = 1;
-                        cosem.DataRegion[0] = this.m_apduRX[3];
-                        throw new Exception("COSEM GET responsed failed! Access Result = " + this.m_apduRX[3].ToString());//reject
+                        cosem.DataRegion[0] = this.m_apduRX[4];
+                        throw new Exception("COSEM GET responsed failed! Access Result = " + this.m_apduRX[4].ToString());//reject
                     }
                     cosem.AccessResult = 0x00;
                     cosem.DataRegionLen = len - 4;

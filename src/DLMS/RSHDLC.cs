@@ -66,13 +66,13 @@ namespace BelnoRel.DLMS {
                 byte bTemp;
                 int retLen = 0;
 
-                uLogic = (byte)(LogicalAddr << 1);
+                uLogic = (UInt16)(LogicalAddr << 1);
                 bTemp = (byte)uLogic;
-                uLogic = (byte)((byte)(uLogic / 256 << 1) * 256 + bTemp);
+                uLogic = (UInt16)((byte)(uLogic / 256 << 1) * 256 + bTemp);
 
-                uPhysic = (byte)(PhysicalAddr << 1);
+                uPhysic = (UInt16)(PhysicalAddr << 1);
                 bTemp = (byte)(uPhysic + 1);
-                uPhysic = (byte)((byte)(uPhysic / 256 << 1) * 256 + bTemp);
+                uPhysic = (UInt16)((byte)(uPhysic / 256 << 1) * 256 + bTemp);
 
                 if (this.LogicalAddr == 0x0000)
                 {
@@ -88,7 +88,7 @@ namespace BelnoRel.DLMS {
                         retLen = 2;
                     }
                 }
-                else if (this.LogicalAddr > 255 || this.PhysicalAddr > 255)
+                else if (this.LogicalAddr > 127 || this.PhysicalAddr > 127)
                 {
                     addr[0] = (byte)(uLogic / 256);
                     addr[1] = (byte)(uLogic % 256);

@@ -101,9 +101,8 @@ namespace BelnoRel.DLT645
             // Frame length is the data length plus 12 fixed bytes. With a length of 2 and 2 prefix
             // bytes it returns 16.
             int frmLen = this.DLen + 12;
-            int preCount = this.PrefixCharCount;
-            // The prefix and frame are always written from index 0; offest is not used.
-            for (int idx = 0; idx < preCount; idx++)
+            int preCount = offest + this.PrefixCharCount;
+            for (int idx = offest; idx < preCount; idx++)
             {
                 destBuf[idx] = PrefixChar;
             }

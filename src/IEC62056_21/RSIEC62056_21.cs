@@ -994,7 +994,7 @@ namespace BelnoRel.IEC62056_21
             // '(' makes Substring throw.
             pstr = pstr.Substring(0, pstr.IndexOf('('));
             pstr = pstr + "()";
-            pstr.Trim();
+            pstr = pstr.Trim();
             req.value = string.Format("{0}R{1}{2}{3}{4}", new object[] { (char)RS_ASCII_SOH, m_fmtr, (char)RS_ASCII_STX, pstr, (char)RS_ASCII_ETX });
             c = bcc(req.value, 1, req.value.Length - 1);
             req.value += c;
@@ -1156,7 +1156,7 @@ namespace BelnoRel.IEC62056_21
             // Everything after the first ')' is dropped. With no ')' present the length is 0 and
             // an empty item is sent.
             pstr = pstr.Substring(0, pstr.IndexOf(')') + 1);
-            pstr.Trim();
+            pstr = pstr.Trim();
             if (!block)
             {
                 req.value = string.Format("{0}W{1}{2}{3}{4}", new object[] { (char)RS_ASCII_SOH, m_fmtw, (char)RS_ASCII_STX, pstr, (char)RS_ASCII_ETX });
@@ -1250,7 +1250,7 @@ namespace BelnoRel.IEC62056_21
 
 
             pstr = pstr.Substring(0, pstr.IndexOf(')') + 1);
-            pstr.Trim();
+            pstr = pstr.Trim();
             req.value = string.Format("{0}E{1}{2}{3}{4}", new object[] { (char)RS_ASCII_SOH, m_fmte, (char)RS_ASCII_STX, pstr, (char)RS_ASCII_ETX });
             c = bcc(req.value, 1, req.value.Length - 1);
             req.value += c;
