@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using BelnoRel.DLMS;
 using Meters;
 using Xunit;
@@ -136,10 +139,14 @@ namespace BelnoRel.Tests
         }
 
         [Fact]
-        public void HighAuthenticationOpens()
+        public void HighAuthenticationChecksThePassword()
         {
             RSDLMS dlms = Net(true);
             dlms.Authentioation = RSAuthenLevel.High;
+            dlms.Password = "00000000";
+            Assert.False(dlms.CosemOpen());
+            Assert.StartsWith("COSEM_ERROR_AARQ", dlms.LastErrorMsg);
+
             dlms.Password = "12345678";
             Assert.True(dlms.CosemOpen(), dlms.LastErrorMsg);
             Assert.Equal(123456, Get(dlms, 3, DlmsMeter.Energy).Value);
@@ -155,6 +162,38 @@ namespace BelnoRel.Tests
             Assert.Equal(7, profile.ArrayValue.Count);
             dlms.CosemRelese();
             Assert.Null(dlms.LastErrorMsg);
+        }
+
+        [Fact]
+        public void HdlcAnswerFromAnotherAddressFails()
+        {
+            byte[] ua = { 0x7E, 0xA0, 0x08, 0x21, 0x00, 0x05, 0x73, 0, 0, 0x7E };   // UA from physical address 2
+            ushort fcs = RSTools.CalcFcs(ua, 1, 6);
+            ua[7] = (byte)fcs;
+            ua[8] = (byte)(fcs >> 8);
+            TcpListener meter = new TcpListener(IPAddress.Loopback, 0);
+            meter.Start();
+            Thread answer = new Thread(() =>
+            {
+                using (Socket s = meter.AcceptSocket())
+                {
+                    s.Receive(new byte[64]);
+                    s.Send(ua);
+                    s.Receive(new byte[64]);
+                }
+            });
+            answer.Start();
+            m_dlms.Media = RSMediaType.Net;
+            m_dlms.Interface = RSInterfaceType.HDLC;
+            m_dlms.Host = "127.0.0.1";
+            m_dlms.Port = ((IPEndPoint)meter.LocalEndpoint).Port;
+            m_dlms.LogicalAddr = 0;
+            m_dlms.PhysicalAddr = 1000;
+            Assert.False(m_dlms.CosemOpen());
+            Assert.Equal("HDLC_ERROR_ADDRESS!", m_dlms.LastErrorMsg);
+            m_dlms.CosemRelese();
+            Assert.True(answer.Join(5000));
+            meter.Stop();
         }
 
         [Fact]
@@ -235,6 +274,16 @@ namespace BelnoRel.Tests
             Assert.Equal(new byte[] { 0xAB, 0xC0 }, back.StructValue[4].Value);
 
             Assert.Equal(0, new RSCosemData().BufferToData(buf.Take(len - 1).ToArray()));
+
+            byte[] negative = { 0x05, 0xFF, 0xFF, 0xFE, 0xD4 };
+            Assert.Equal(5, back.BufferToData(negative));
+            Assert.Equal(-300, back.Value);
+            Assert.Equal(5, back.DataToBuffer(buf));
+            Assert.Equal(negative, buf.Take(5).ToArray());
+
+            RSCosemData longChild = new RSCosemData { DataType = RSDLMSDataType.FDLMS_DATA_TYPE_STRUCTURE, TypeLen = 1 };
+            longChild.StructValue.Add(new RSCosemData { DataType = RSDLMSDataType.FDLMS_DATA_TYPE_OCTET_STRING, TypeLen = 255, Value = new byte[255] });
+            Assert.Equal(259, longChild.DataToBuffer(new byte[300]));
         }
     }
 }

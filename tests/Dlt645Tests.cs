@@ -101,6 +101,12 @@ namespace BelnoRel.Tests
                 meter.Write(buf, 0, len);
                 m_comm.WaitTimeout = 300;
                 Assert.Null(m_comm.Recv());
+
+                byte[] again = new byte[2 * len];
+                Buffer.BlockCopy(buf, 0, again, 0, len);
+                Frame(Address, 0x91, 0x03).ToBuffer(again, len);
+                meter.Write(again, 0, 2 * len - 1);
+                Assert.Equal("03", m_comm.Recv().GetDataString());
             }
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO.Ports;
 using System.Linq;
 using System.Windows.Forms;
 using BelnoRel.IEC62056_21;
@@ -44,6 +45,12 @@ namespace BelnoRel.Tests
             Assert.Equal("012345.6", dm.GetValue(1));
             Assert.Equal("kWh", dm.GetUnit(1));
             Assert.Equal("V", dm.GetUnit(2));
+
+            dm.AddBlock("C.90.1(ABC)");
+            dm.Add("0.9.1(120000)");
+            Assert.Equal(6, dm.GetCount());
+            Assert.Equal("0.9.1", dm.GetDI(5));
+            Assert.Equal("120000", dm.GetValue(5));
             Assert.Equal(new[] { "0.0.0(12345678)", "1.8.0(012345.6*kWh)", "32.7.0(229.8*V)" }, groups.Take(3));
             Assert.False(m_iec.Serial.IsOpen);
         }
@@ -107,13 +114,21 @@ namespace BelnoRel.Tests
         }
 
         [Fact]
-        public void DataReadoutTimesOutWhenNothingAnswers()
+        public void DataReadoutFailsOnAMessageWithoutDataAndOnTimeout()
         {
             string msg = "x";
+            Iec21Meter meter = new Iec21Meter();
+            meter.Table.Clear();
+            using (MeterHost.Serial(m_pty.Meter, meter))
+                Assert.False(m_iec.DataReadout(ref msg));
+            Assert.Equal("RS_ERROR_PROTOCOL", m_iec.LastErrorMsg);
+            Assert.Equal("", msg);
+
             m_iec.MsgTimeout = 200;
             Assert.False(m_iec.DataReadout(ref msg));
             Assert.Equal("RS_ERROR_TIMEOUT", m_iec.LastErrorMsg);
-            Assert.Equal("", msg);
+            using (SerialPort far = m_pty.OpenMeterEnd())
+                far.ReadExisting();   // the unanswered request, not for the next test's meter
         }
 
         [Fact]

@@ -192,8 +192,9 @@ namespace BelnoRel.DLMS
                     }
                     DataType = dataType;
                     TypeLen = 2;
-                    // Big-endian: bytes 0x01 0x2C give 1 * 256 + 44 = 300.
-                    Value = buf[1] * 256 + buf[2];
+                    // Big-endian: bytes 0x01 0x2C give 1 * 256 + 44 = 300; a signed 16-bit value
+                    // keeps its sign, so 0xFE 0xD4 gives -300.
+                    Value = dataType == RSDLMSDataType.FDLMS_DATA_TYPE_INT16 ? (short)(buf[1] * 256 + buf[2]) : buf[1] * 256 + buf[2];
                     return TypeLen + 1;
                 case RSDLMSDataType.FDLMS_DATA_TYPE_INT32:
                 case RSDLMSDataType.FDLMS_DATA_TYPE_UINT32:
@@ -283,9 +284,9 @@ namespace BelnoRel.DLMS
                     count = 2;
                     foreach (RSCosemData RValue in ArrayValue)
                     {
-                        // Each child is encoded into its own 256-byte scratch buffer, so a single
-                        // child longer than 256 bytes does not fit.
-                        byte[] pbuf = new byte[256];
+                        // Each child is encoded into its own scratch buffer, sized by
+                        // GetDataBufferLen.
+                        byte[] pbuf = new byte[RValue.GetDataBufferLen()];
                         retlen = RValue.DataToBuffer(pbuf);
                         // A child writing 0 bytes aborts the whole encoding with 0.
                         if (retlen == 0)
@@ -302,7 +303,7 @@ namespace BelnoRel.DLMS
                     count = 2;
                     foreach (RSCosemData SValue in StructValue)
                     {
-                        byte[] pbuf = new byte[256];
+                        byte[] pbuf = new byte[SValue.GetDataBufferLen()];
                         retlen = SValue.DataToBuffer(pbuf);
                         if (retlen == 0)
                         {
@@ -345,18 +346,18 @@ namespace BelnoRel.DLMS
                 case RSDLMSDataType.FDLMS_DATA_TYPE_INT16:
                 case RSDLMSDataType.FDLMS_DATA_TYPE_UINT16:
                     buf[0] = (byte)dataType;
-                    // Value must be a boxed int. 300 is written as 0x01 0x2C.
-                    buf[1] = (byte)((int)Value / 256);
+                    // Value must be a boxed int. 300 is written as 0x01 0x2C, -300 as 0xFE 0xD4.
+                    buf[1] = (byte)((int)Value >> 8);
                     buf[2] = (byte)((int)Value % 256);
                     return TypeLen + 1;
                 case RSDLMSDataType.FDLMS_DATA_TYPE_INT32:
                 case RSDLMSDataType.FDLMS_DATA_TYPE_UINT32:
                     buf[0] = (byte)dataType;
-                    buf[1] = (byte)((int)Value / 16777216);
-                    // The cast to byte keeps only the low 8 bits of each quotient, giving
-                    // big-endian bytes, e.g. 65536 yields 0x00 0x01 0x00 0x00.
-                    buf[2] = (byte)((int)Value / 65536);
-                    buf[3] = (byte)((int)Value / 256);
+                    buf[1] = (byte)((int)Value >> 24);
+                    // The cast to byte keeps only the low 8 bits of each shift, giving big-endian
+                    // bytes, e.g. 65536 yields 0x00 0x01 0x00 0x00 and -1 yields 0xFF 0xFF 0xFF 0xFF.
+                    buf[2] = (byte)((int)Value >> 16);
+                    buf[3] = (byte)((int)Value >> 8);
                     buf[4] = (byte)((int)Value % 256);
                     return TypeLen + 1;
                 case RSDLMSDataType.FDLMS_DATA_TYPE_DATETIME:

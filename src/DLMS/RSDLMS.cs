@@ -653,7 +653,7 @@ namespace BelnoRel.DLMS {
                         throw new Exception("COSEM_ERROR_AARQ! Access Result = " + this.m_apduRX[24].ToString());
                     }
                 }
-                else if (Authentioation != RSAuthenLevel.High)
+                else
                 {
                     if (this.m_apduRX[17] != 0x00)
                     {
@@ -681,6 +681,7 @@ namespace BelnoRel.DLMS {
             catch (Exception e)
             {
                 m_lastError = e.Message;
+                this.mac_disconnect();
             }
             this.m_working = false;
             return this.m_connected;

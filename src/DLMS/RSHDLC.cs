@@ -238,6 +238,10 @@ namespace BelnoRel.DLMS {
                                 {
                                     retLen = 3;
                                 }
+                                else
+                                {
+                                    throw new Exception("HDLC_ERROR_ADDRESS!");
+                                }
                             }
                             else if (this.LogicalAddr == (rx[4] >> 1) && this.PhysicalAddr == (rx[5] >> 1))
                             {

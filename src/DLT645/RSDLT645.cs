@@ -60,13 +60,12 @@ namespace BelnoRel.DLT645
                     if (RSTools.CalcCS(m_rxBuf, i, m_rxBuf[i + 9] + 10) != m_rxBuf[i + m_rxBuf[i + 9] + 10])
                     { // check sum error
                         // On a bad checksum, everything up to and including that frame is dropped,
-                        // leading noise too, and the scan returns -1 without looking further in
-                        // this call.
+                        // leading noise too, and the scan starts again on what is left.
                         int iTmp = m_rxBuf[i + 9] + 12;
                         Buffer.BlockCopy(m_rxBuf, i + iTmp, m_rxBuf, 0, m_rxLen - (i + iTmp));
                         m_rxLen -= (i + iTmp);
                         Array.Clear(m_rxBuf, m_rxLen, BUFFER_SIZE - m_rxLen);
-                        return -1;
+                        return has645();
                     }
 
                     return i;

@@ -46,9 +46,9 @@ namespace BelnoRel.DLT645
             int ret = -1;
             int end = Math.Min(offest + len, srcBuf.Length);
 
-            // Keeps scanning after a match, so the last valid frame in the range wins. A checksum
-            // mismatch on any candidate makes the whole call return -1.
-            for (int idx = offest; idx < end; idx++)
+            // The first valid frame in the range is taken; a candidate whose checksum does not
+            // match is skipped.
+            for (int idx = offest; idx < end && ret < 0; idx++)
             {
                 if(srcBuf[idx] == 0x68)
                 {
@@ -62,7 +62,7 @@ namespace BelnoRel.DLT645
                             // sits at offset 14.
                             if (RSTools.CalcCS(srcBuf, idx, srcBuf[idx + 9] + 10) != srcBuf[idx + srcBuf[idx + 9] + 10])
                             {
-                                return -1;
+                                continue;
                             }
                             ret = idx;
                         }

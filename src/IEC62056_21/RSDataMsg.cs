@@ -67,9 +67,9 @@ namespace BelnoRel.IEC62056_21
                     valstr = valstr.Substring(0, starindex);
                 }
                 // A group with nothing before '(' continues the previous item, so its whole
-                // "(...)" text is appended to the last value; this throws if no item has been
-                // added yet.
-                if (diu.Length > 0)
+                // "(...)" text is appended to the last value; with no item yet it starts one with
+                // an empty identifier.
+                if (diu.Length > 0 || m_value.Count == 0)
                 {
                     m_data.Add(s);
                     m_di.Add(diu);
@@ -91,20 +91,24 @@ namespace BelnoRel.IEC62056_21
         /// </summary>
         public void Add(string data)
         {
-            // One Fill call can add several items to m_di, m_value and m_unit, yet only one flag
-            // goes into m_block, so the lists may end up with different lengths.
+            // One Fill call can add several items to m_di, m_value and m_unit, and each gets a
+            // flag in m_block.
             Fill(data);
-            m_block.Add(false);
+            while (m_block.Count < m_data.Count)
+                m_block.Add(false);
         }
         /// <summary>
         /// 增加一个数据块到列表
         /// </summary>
         public void AddBlock(string data)
         {
-            // A block adds to m_data and m_block only, so the other lists hold no entry for it and
-            // indexes into m_di, m_value and m_unit stop lining up with GetGroup.
+            // A block has no identifier, value or unit of its own: it adds empty ones, so indexes
+            // into m_di, m_value and m_unit keep lining up with GetGroup.
             m_data.Add(data);
             m_block.Add(true);
+            m_di.Add("");
+            m_value.Add("");
+            m_unit.Add("");
         }
         /// <summary>
         /// 获得指定位置的数据组字符串
@@ -150,8 +154,8 @@ namespace BelnoRel.IEC62056_21
         /// </summary>
         public int GetCount()
         {
-            // Counts m_data, which includes blocks; GetDI, GetValue and GetUnit only have entries
-            // for items parsed by Fill.
+            // Counts m_data, which includes blocks; GetDI, GetValue and GetUnit give empty strings
+            // for blocks.
             return m_data.Count;
         }
     }

@@ -904,8 +904,15 @@ namespace BelnoRel.IEC62056_21
                     m_framemax = MsgMaxLen;
                     if (waitmsg(rep))
                     {
-                        datamsg = rep.value;
-                        ret = true;
+                        if (rep.type == RS_MSGTYPE_ERROR)
+                        {
+                            m_error = RS_ERROR_PROTOCOL;
+                        }
+                        else
+                        {
+                            datamsg = rep.value;
+                            ret = true;
+                        }
                     }
                 }
             }
@@ -932,6 +939,7 @@ namespace BelnoRel.IEC62056_21
             form.Text = "RSIEC62056-21 Config";
             form.pg.SelectedObject = this;
             form.ShowDialog();
+            form.Dispose();
         }
         public bool ProgBegin()
         {
