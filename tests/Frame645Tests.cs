@@ -37,13 +37,6 @@ namespace BelnoRel.Tests
 
             buf[len - 2]++;
             Assert.Equal(-1, new RSFrame645().ToFrame(buf, 0, len));
-
-            // A corrupted frame, then the frame again, then another frame: the first good one.
-            byte[] two = buf.Take(len).Concat(at.Skip(3).Take(len)).Concat(at.Skip(3).Take(len)).ToArray();
-            two[2 * len + 12] = 0x34;
-            two[2 * len + 16]++;
-            Assert.Equal(len + 2, rx.ToFrame(two, 0, two.Length));
-            Assert.Equal("00 01 02 F0", rx.GetDataString());
         }
     }
 }

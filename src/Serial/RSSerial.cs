@@ -198,6 +198,7 @@ namespace BelnoRel.Serial
             fc.Text = "RSSerial Config";
             fc.pg.SelectedObject = this;
             fc.ShowDialog();
+            fc.Dispose();
         }
         public string Info()
         {

@@ -141,6 +141,7 @@ namespace BelnoRel.Sockets
         private SocketAsyncEventArgs m_connectEventArg;
         private SocketAsyncEventArgs m_sendEventArg;
         private SocketAsyncEventArgs m_recvEventArg;
+        private bool m_sendToRetried = false;
 
         private bool processSendTo(SocketAsyncEventArgs e)
         {
@@ -158,13 +159,20 @@ namespace BelnoRel.Sockets
             }
             else
             {
-                // On failure the send is retried with a fresh event arg over the whole original
-                // buffer, ignoring the original offset.
+                // On failure the send is retried once with a fresh event arg over the same bytes;
+                // a second failure ends the send.
+                if (m_sendToRetried)
+                {
+                    m_outSend = false;
+                    return false;
+                }
+                m_sendToRetried = true;
                 m_sendEventArg = new SocketAsyncEventArgs();
                 m_sendEventArg.Completed += new EventHandler<SocketAsyncEventArgs>(onIOCompletedEvent);
                 m_sendEventArg.UserToken = this;
-                m_sendEventArg.SetBuffer(e.Buffer, 0, e.Buffer.Length);
+                m_sendEventArg.SetBuffer(e.Buffer, e.Offset, e.Count);
                 m_sendEventArg.RemoteEndPoint = e.RemoteEndPoint;
+                e.Dispose();
 
                 return this.SendToAsync(m_sendEventArg) || processSendTo(m_sendEventArg);
             }
@@ -180,9 +188,7 @@ namespace BelnoRel.Sockets
             }
             else
             {
-                // Zero bytes with Success ends the receive loop without reposting.
-                if (e.SocketError == SocketError.Success)
-                    return;
+                // An empty datagram (zero bytes with Success) is skipped and the receive reposted.
                 if (e.SocketError != SocketError.OperationAborted && !this.ReceiveFromAsync(e))
                     this.processReceiveFrom(e);
             }
@@ -257,10 +263,10 @@ namespace BelnoRel.Sockets
             base.Close(timeout);
             this.close();
         }
-        new public void Dispose()
+        protected override void Dispose(bool disposing)
         {
             this.EnabledDataReceived = false;
-            base.Dispose();
+            base.Dispose(disposing);
             this.close();
         }
         /// <summary>
@@ -284,8 +290,7 @@ namespace BelnoRel.Sockets
                     this.EnabledDataReceived = ed;
                     return this.Available;
                 }
-                if (!Blocking)
-                    Application.DoEvents();
+                Application.DoEvents();
                 Thread.Sleep(20);
                 total += 20;
 
@@ -350,6 +355,7 @@ namespace BelnoRel.Sockets
                 return false;
             
             m_outSend = true;
+            m_sendToRetried = false;
             m_sendEventArg.SetBuffer(buf, bufOffest, len);
             m_sendEventArg.RemoteEndPoint = remoteEndPoint;
 

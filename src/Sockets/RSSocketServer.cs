@@ -215,11 +215,13 @@ namespace BelnoRel.Sockets
         private bool processSendTo(SocketAsyncEventArgs e)
         {
             RSUserToken token = (RSUserToken)e.UserToken;
-            RSUserToken listenToken = m_listenToken;
 
-            lock (listenToken)
+            // The arg belongs to the listen token it was posted on; once Stop has closed that
+            // token, its pool is gone and the arg is not returned.
+            lock (token)
             {
-                m_sendtoList.Add(e);
+                if (!token.Closed)
+                    m_sendtoList.Add(e);
             }
             try
             {
@@ -295,19 +297,25 @@ namespace BelnoRel.Sockets
                     m_tokenList.Add(token, token);
                 }
 
-                if (this.OnAccept != null)
-                    this.OnAccept(this, token, e);
-                lock (token)
+                try
                 {
-                    if (token.Closed == false)
+                    if (this.OnAccept != null)
+                        this.OnAccept(this, token, e);
+                    lock (token)
                     {
-                        if (!token.Socket.ReceiveAsync(token.RecvEventArg))
-                            processReceive(token.RecvEventArg);
+                        if (token.Closed == false)
+                        {
+                            if (!token.Socket.ReceiveAsync(token.RecvEventArg))
+                                processReceive(token.RecvEventArg);
+                        }
                     }
                 }
-                // The same event arg is reused for the next accept, keeping the number of pending
-                // accepts constant.
-                startAccept(e);
+                finally
+                {
+                    // The same event arg is reused for the next accept, even when the handler or
+                    // the first receive threw, keeping the number of pending accepts constant.
+                    startAccept(e);
+                }
             }
             catch (Exception ex)
             {
@@ -350,17 +358,18 @@ namespace BelnoRel.Sockets
 
             lock (token)
             {
-                // Errors while shutting down an already broken socket are swallowed.
+                // Errors while shutting down an already broken socket are swallowed; the socket and
+                // the token are closed all the same.
                 try
                 {
                     token.Socket.Shutdown(SocketShutdown.Both);
-                    token.Socket.Close();
-                    token.Socket.Dispose();
-                    token.Dispose();
                 }
                 catch (Exception)
                 {
                 }
+                token.Socket.Close();
+                token.Socket.Dispose();
+                token.Dispose();
             }
             if (notify)
             {
@@ -426,7 +435,8 @@ namespace BelnoRel.Sockets
                     m_sendtoList.Add(e1);
 
                     e.RemoteEndPoint = new IPEndPoint(IPAddress.Any, 0);
-                    m_listenToken.Socket.ReceiveFromAsync(e);
+                    if (!m_listenToken.Socket.ReceiveFromAsync(e))
+                        processReceiveFrom(e);
                 }
             }
             this.Active = true;
@@ -469,6 +479,8 @@ namespace BelnoRel.Sockets
         {
 
             // The listen token lock guards the send pool shared with processSendTo.
+            if (m_listenToken == null)
+                return false;
             lock (m_listenToken)
             {
                 if (m_listenToken.Closed)
@@ -529,7 +541,13 @@ namespace BelnoRel.Sockets
                     // Closed is set before Shutdown so receive handlers holding the token will not
                     // repost.
                     item.Value.Closed = true;
-                    item.Value.Socket.Shutdown(SocketShutdown.Both);
+                    try
+                    {
+                        item.Value.Socket.Shutdown(SocketShutdown.Both);
+                    }
+                    catch (Exception)
+                    {
+                    }
                     item.Value.Socket.Close();
                     item.Value.Dispose();
                 }
