@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Windows.Forms;
 using BelnoRel.Sockets;
 using Xunit;
 
@@ -66,6 +67,42 @@ namespace BelnoRel.Tests
             client.Close();
             Assert.True(closed.WaitOne(Wait));
             Assert.Equal(0, m_server.TokenCount);
+
+            // A client that resets: the server closes its token all the same.
+            Socket reset = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            reset.Connect(IPAddress.Loopback, m_port);
+            Assert.True(accepted.WaitOne(Wait));
+            reset.LingerState = new LingerOption(true, 0);
+            reset.Close();
+            Assert.True(closed.WaitOne(Wait));
+            Assert.True(token.Closed);
+        }
+
+        [Fact]
+        public void AcceptGoesOnAfterTheHandlerThrows()
+        {
+            int accepts = 0;
+            string error = null;
+            AutoResetEvent fifth = new AutoResetEvent(false);
+            m_server.OnAccept += (s, t, e) =>
+            {
+                if (Interlocked.Increment(ref accepts) <= 4)
+                    throw new InvalidOperationException("handler");
+                fifth.Set();
+            };
+            m_server.OnException += (s, msg) => error = msg;
+            m_server.Start("127.0.0.1", m_port);
+
+            Socket[] clients = new Socket[5];
+            for (int i = 0; i < clients.Length; i++)
+            {
+                clients[i] = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                clients[i].Connect(IPAddress.Loopback, m_port);
+            }
+            Assert.True(fifth.WaitOne(Wait));
+            Assert.StartsWith("processAccept: handler", error);
+            foreach (Socket c in clients)
+                c.Close();
         }
 
         [Fact]
@@ -113,11 +150,30 @@ namespace BelnoRel.Tests
             Assert.True(client.PostSendTo("ping", new IPEndPoint(IPAddress.Loopback, m_port)));
             Assert.True(received.WaitOne(Wait));
             Assert.Equal("ping", serverGot);
-            Assert.Equal(((IPEndPoint)client.LocalEndPoint).Port, sender.Port);
 
             Assert.True(m_server.PostSendTo("pong", sender));
             Assert.True(clientReceived.WaitOne(Wait));
             Assert.Equal("pong", clientGot);
+            // Mono sets LocalEndPoint in the send's completion, which may run after the server got it.
+            Assert.Equal(((IPEndPoint)client.LocalEndPoint).Port, sender.Port);
+
+            // A datagram too long to send fails; the socket can send again afterwards.
+            IPEndPoint server = new IPEndPoint(IPAddress.Loopback, m_port);
+            Assert.True(client.PostSendTo(new byte[70000], 0, 70000, server));
+            bool sent = false;
+            for (int i = 0; i < 250 && !(sent = client.PostSendTo("again", server)); i++)
+                Thread.Sleep(20);
+            Assert.True(sent && received.WaitOne(Wait));
+            Assert.Equal("again", serverGot);
+
+            // An empty datagram does not end the client's receiving.
+            using (Socket raw = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
+            {
+                raw.SendTo(new byte[0], client.LocalEndPoint);
+                raw.SendTo(Encoding.ASCII.GetBytes("after"), client.LocalEndPoint);
+            }
+            Assert.True(clientReceived.WaitOne(Wait));
+            Assert.Equal("after", clientGot);
             client.Close();
         }
 
@@ -142,7 +198,20 @@ namespace BelnoRel.Tests
 
             client.Receive(new byte[5]);
             Assert.Equal(0, client.WaitForData(100));
-            client.Close();
+
+            // The wait pumps the UI messages, so a Stop posted to the UI thread ends it.
+            bool stopped = false;
+            using (Control ui = new Control())
+            {
+                ui.CreateControl();
+                ui.BeginInvoke((Action)(() => { stopped = true; client.Stop(); }));
+                Assert.Equal(0, client.WaitForData(Wait));
+            }
+            Assert.True(stopped);
+
+            client.EnabledDataReceived = true;
+            ((IDisposable)client).Dispose();
+            Assert.False(client.EnabledDataReceived);
         }
     }
 }
