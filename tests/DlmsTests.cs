@@ -191,7 +191,6 @@ namespace BelnoRel.Tests
             m_dlms.PhysicalAddr = 1000;
             Assert.False(m_dlms.CosemOpen());
             Assert.Equal("HDLC_ERROR_ADDRESS!", m_dlms.LastErrorMsg);
-            m_dlms.CosemRelese();
             Assert.True(answer.Join(5000));
             meter.Stop();
         }

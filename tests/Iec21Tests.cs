@@ -124,9 +124,11 @@ namespace BelnoRel.Tests
             Assert.Equal("RS_ERROR_PROTOCOL", m_iec.LastErrorMsg);
             Assert.Equal("", msg);
 
+            msg = "x";
             m_iec.MsgTimeout = 200;
             Assert.False(m_iec.DataReadout(ref msg));
             Assert.Equal("RS_ERROR_TIMEOUT", m_iec.LastErrorMsg);
+            Assert.Equal("", msg);
             using (SerialPort far = m_pty.OpenMeterEnd())
                 far.ReadExisting();   // the unanswered request, not for the next test's meter
         }
