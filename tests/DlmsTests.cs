@@ -124,25 +124,13 @@ namespace BelnoRel.Tests
             Assert.Equal(110, profile.ArrayValue[11].StructValue[1].Value);
         }
 
-        [Fact]
-        public void LowAuthenticationChecksThePassword()
+        [Theory]
+        [InlineData(RSAuthenLevel.Low)]
+        [InlineData(RSAuthenLevel.High)]
+        public void AuthenticationChecksThePassword(RSAuthenLevel level)
         {
             RSDLMS dlms = Net(true);
-            dlms.Authentioation = RSAuthenLevel.Low;
-            dlms.Password = "00000000";
-            Assert.False(dlms.CosemOpen());
-            Assert.StartsWith("COSEM_ERROR_AARQ", dlms.LastErrorMsg);
-
-            dlms.Password = "12345678";
-            Assert.True(dlms.CosemOpen(), dlms.LastErrorMsg);
-            Assert.Equal(123456, Get(dlms, 3, DlmsMeter.Energy).Value);
-        }
-
-        [Fact]
-        public void HighAuthenticationChecksThePassword()
-        {
-            RSDLMS dlms = Net(true);
-            dlms.Authentioation = RSAuthenLevel.High;
+            dlms.Authentioation = level;
             dlms.Password = "00000000";
             Assert.False(dlms.CosemOpen());
             Assert.StartsWith("COSEM_ERROR_AARQ", dlms.LastErrorMsg);
