@@ -275,14 +275,14 @@ namespace BelnoRel.IEC62056_21
         {
             // Bits per character are data bits, plus the stop-bit enum value plus one, plus one
             // parity bit when parity is set. The start bit is not counted.
-            int epmelen = 0;
-            epmelen += Serial.DataBits;
-            epmelen += (int)Serial.StopBits + 1;
-            if ((int)Serial.Parity > 0) epmelen += 1;
+            int charbits = 0;
+            charbits += Serial.DataBits;
+            charbits += (int)Serial.StopBits + 1;
+            if ((int)Serial.Parity > 0) charbits += 1;
             // Time for about six characters at the start baud rate in ms, plus 10 ms. With 7 data
             // bits, one stop bit and even parity: (7+2+1)*6*1000/300 + 10 = 210 ms.
-            epmelen = epmelen * 6 * 1000;
-            return epmelen / StartBaudrate + RS_ASCII_LF;
+            charbits = charbits * 6 * 1000;
+            return charbits / StartBaudrate + 10;
         }
 
         public RSIEC62056_21()
@@ -339,10 +339,10 @@ namespace BelnoRel.IEC62056_21
         }
         private void docomm(string msg, int mtype)
         {
-            int i = msg.Length;
-            byte j;
+            int len = msg.Length;
+            byte ch;
             string ansi;
-            bool bcc;
+            bool hasbcc;
             // Data lines go only to OnDataGroup and never to OnComm.
             if (mtype == RS_MSGTYPE_DATA)
             {
@@ -357,32 +357,32 @@ namespace BelnoRel.IEC62056_21
                 return;
             }
             ansi = "";
-            bcc = false;
-            if (i > 2)
+            hasbcc = false;
+            if (len > 2)
             {
                 // A frame whose next-to-last character is ETX or EOT is taken to end with a BCC,
                 // so its last byte is shown as [BCC=xx] and not as text.
-                if (msg[i - 2] == RS_ASCII_ETX || msg[i - 2] == RS_ASCII_EOT)
+                if (msg[len - 2] == RS_ASCII_ETX || msg[len - 2] == RS_ASCII_EOT)
                 {
-                    bcc = true;
+                    hasbcc = true;
                 }
             }
 
-            for (int idx = 0; idx < i; idx++)
+            for (int idx = 0; idx < len; idx++)
             {
-                j = (byte)msg[idx];
+                ch = (byte)msg[idx];
                 if (MsgDisplayFormat == RSEventMsgFormat.Hex_Format)
                 {
-                    ansi = ansi + string.Format("{0:X2} ", j);
+                    ansi = ansi + string.Format("{0:X2} ", ch);
                     continue;
                 }
-                if ((idx == i - 1) && bcc)
+                if ((idx == len - 1) && hasbcc)
                 {
-                    ansi = ansi + string.Format("[BCC={0:X2}]", j);
+                    ansi = ansi + string.Format("[BCC={0:X2}]", ch);
                     continue;
 
                 }
-                switch (j)
+                switch (ch)
                 {
                     case RS_ASCII_SOH:
                         ansi = ansi + "[SOH]";
@@ -400,22 +400,22 @@ namespace BelnoRel.IEC62056_21
                         ansi = ansi + "[ACK]";
                         break;
                     default:
-                        if (j == RS_ASCII_NAK)
+                        if (ch == RS_ASCII_NAK)
                         {
                             ansi = ansi + "[NAK]";
                             continue;
                         }
-                        if (j == RS_ASCII_CR)
+                        if (ch == RS_ASCII_CR)
                         {
                             ansi = ansi + "[CR]";
                             continue;
                         }
-                        if (j == RS_ASCII_LF)
+                        if (ch == RS_ASCII_LF)
                         {
                             ansi = ansi + "[LF]";
                             continue;
                         }
-                        ansi = ansi + ((char)j).ToString();
+                        ansi = ansi + ((char)ch).ToString();
                         break;
 
                 }
@@ -704,7 +704,7 @@ namespace BelnoRel.IEC62056_21
             TCommMsg req = new TCommMsg();
             TCommMsg rep = new TCommMsg();
             char c;
-            int v1;
+            int baud;
             if (WakeupCharCount > 0)
             {
                 // Optional run of NUL bytes to wake the meter's optical port, followed by a fixed
@@ -729,7 +729,7 @@ namespace BelnoRel.IEC62056_21
             }
             // The identification "/XXXZ..." carries the baud character Z at index 4.
             c = rep.value[4];
-            v1 = 300;
+            baud = 300;
             if ((c >= '0' && c <= '9') || (c >= 'A' && c <= 'I'))
             {
                 // 'A' to 'I' give a switch without an acknowledgement: the port changes rate
@@ -739,56 +739,56 @@ namespace BelnoRel.IEC62056_21
                     switch (c)
                     {
                         case 'A':
-                            v1 = 600;
+                            baud = 600;
                             break;
                         case 'B':
-                            v1 = 1200;
+                            baud = 1200;
                             break;
                         case 'C':
-                            v1 = 2400;
+                            baud = 2400;
                             break;
                         case 'D':
-                            v1 = 4800;
+                            baud = 4800;
                             break;
                         case 'E':
-                            v1 = 9600;
+                            baud = 9600;
                             break;
                         case 'F':
-                            v1 = 19200;
+                            baud = 19200;
                             break;
                         default:
-                            v1 = 300;
+                            baud = 300;
                             break;
                     }
-                    switchbaud(v1);
+                    switchbaud(baud);
                     return true;
                 }
                 //非扩展模式
                 switch (c)
                 {
                     case '0':
-                        v1 = 300;
+                        baud = 300;
                         break;
                     case '1':
-                        v1 = 600;
+                        baud = 600;
                         break;
                     case '2':
-                        v1 = 1200;
+                        baud = 1200;
                         break;
                     case '3':
-                        v1 = 2400;
+                        baud = 2400;
                         break;
                     case '4':
-                        v1 = 4800;
+                        baud = 4800;
                         break;
                     case '5':
-                        v1 = 9600;
+                        baud = 9600;
                         break;
                     case '6':
-                        v1 = 19200;
+                        baud = 19200;
                         break;
                     default:
-                        v1 = 300;
+                        baud = 300;
                         break;
                 }
                 if (bprog)
@@ -798,7 +798,7 @@ namespace BelnoRel.IEC62056_21
                     req.value = string.Format("{0}{1}{2}{3}\r\n", (char)RS_ASCII_ACK, ProtocolCtrl, c, ModeCtrl);
                     sendmsg(req);
                     Thread.Sleep(SwitchBaudDelay);
-                    switchbaud(v1);
+                    switchbaud(baud);
 
                     if (!waitmsg(rep))
                     {
@@ -817,7 +817,7 @@ namespace BelnoRel.IEC62056_21
                         return true;
                     }
 
-                    req.value = string.Format("{0}P{1}{2}({3}){4}", new object[] { (char)RS_ASCII_SOH, m_fmtp, (char)RS_ASCII_STX, Password, (char)RS_ASCII_ETX });
+                    req.value = string.Format("{0}P{1}{2}({3}){4}", (char)RS_ASCII_SOH, m_fmtp, (char)RS_ASCII_STX, Password, (char)RS_ASCII_ETX);
                     c = bcc(req.value, 1, req.value.Length - 1);
                     req.value += c;
 
@@ -855,7 +855,7 @@ namespace BelnoRel.IEC62056_21
                     req.value = string.Format("{0}0{1}0\r\n", (char)RS_ASCII_ACK, c);
                     sendmsg(req);
                     Thread.Sleep(SwitchBaudDelay);
-                    switchbaud(v1);
+                    switchbaud(baud);
                     return true;
                 }
             }
@@ -1003,11 +1003,11 @@ namespace BelnoRel.IEC62056_21
             pstr = pstr.Substring(0, pstr.IndexOf('('));
             pstr = pstr + "()";
             pstr = pstr.Trim();
-            req.value = string.Format("{0}R{1}{2}{3}{4}", new object[] { (char)RS_ASCII_SOH, m_fmtr, (char)RS_ASCII_STX, pstr, (char)RS_ASCII_ETX });
+            req.value = string.Format("{0}R{1}{2}{3}{4}", (char)RS_ASCII_SOH, m_fmtr, (char)RS_ASCII_STX, pstr, (char)RS_ASCII_ETX);
             c = bcc(req.value, 1, req.value.Length - 1);
             req.value += c;
             pstr = "";
-            for(int i=0;i<3;i++)
+            for(int i=0;i<RS_NAK_REPEAT;i++)
             {
                 sendmsg(req);
                 if (!waitmsg(rep))
@@ -1167,12 +1167,12 @@ namespace BelnoRel.IEC62056_21
             pstr = pstr.Trim();
             if (!block)
             {
-                req.value = string.Format("{0}W{1}{2}{3}{4}", new object[] { (char)RS_ASCII_SOH, m_fmtw, (char)RS_ASCII_STX, pstr, (char)RS_ASCII_ETX });
+                req.value = string.Format("{0}W{1}{2}{3}{4}", (char)RS_ASCII_SOH, m_fmtw, (char)RS_ASCII_STX, pstr, (char)RS_ASCII_ETX);
             }
             else
             {
                 // A block write ends with EOT, telling the meter that more blocks follow.
-                req.value = string.Format("{0}W{1}{2}{3}{4}", new object[] { (char)RS_ASCII_SOH, m_fmtw, (char)RS_ASCII_STX, pstr, (char)RS_ASCII_EOT });
+                req.value = string.Format("{0}W{1}{2}{3}{4}", (char)RS_ASCII_SOH, m_fmtw, (char)RS_ASCII_STX, pstr, (char)RS_ASCII_EOT);
             }
             c = bcc(req.value, 1, req.value.Length - 1);
             req.value += c;
@@ -1259,7 +1259,7 @@ namespace BelnoRel.IEC62056_21
 
             pstr = pstr.Substring(0, pstr.IndexOf(')') + 1);
             pstr = pstr.Trim();
-            req.value = string.Format("{0}E{1}{2}{3}{4}", new object[] { (char)RS_ASCII_SOH, m_fmte, (char)RS_ASCII_STX, pstr, (char)RS_ASCII_ETX });
+            req.value = string.Format("{0}E{1}{2}{3}{4}", (char)RS_ASCII_SOH, m_fmte, (char)RS_ASCII_STX, pstr, (char)RS_ASCII_ETX);
             c = bcc(req.value, 1, req.value.Length - 1);
             req.value += c;
             pstr = "";
