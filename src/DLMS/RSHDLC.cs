@@ -116,10 +116,10 @@ namespace BelnoRel.DLMS {
                 byte[] addr = new byte[5];
                 UInt16 uLen;
                 UInt16 fcs;
-                int retLen = 0;
+                int addrLen = 0;
 
-                retLen = this.getAddr(addr);
-                int idx = retLen + 3;
+                addrLen = this.getAddr(addr);
+                int idx = addrLen + 3;
 
                 if (DataLen > 0)
                 {
@@ -133,8 +133,8 @@ namespace BelnoRel.DLMS {
                 tx[0] = 0x7E;
                 tx[1] = (byte)(uLen / 256);
                 tx[2] = (byte)(uLen % 256);
-                Buffer.BlockCopy(addr, 0, tx, 3, retLen);
-                tx[retLen + 3] = this.CW;//ControlWord
+                Buffer.BlockCopy(addr, 0, tx, 3, addrLen);
+                tx[addrLen + 3] = this.CW;//ControlWord
 
                 //calc fcs of head
                 fcs = RSTools.CalcFcs(tx, 1, idx);
@@ -143,14 +143,14 @@ namespace BelnoRel.DLMS {
                 if (DataLen == 0)
                 {
                     tx[idx + 3] = 0x7E;
-                    return (retLen + 7);
+                    return (addrLen + 7);
                 }
                 Buffer.BlockCopy(this.Data, 0, tx, idx + 3, DataLen);
-                fcs = RSTools.CalcFcs(tx, 1, (UInt16)(idx + 2 + DataLen));
+                fcs = RSTools.CalcFcs(tx, 1, idx + 2 + DataLen);
                 tx[idx + 2 + DataLen + 1] = (byte)(fcs % 256);
                 tx[idx + 2 + DataLen + 2] = (byte)(fcs / 256);
                 tx[idx + 2 + DataLen + 3] = 0x7E;
-                return (retLen + 9 + DataLen);
+                return (addrLen + 9 + DataLen);
             }
 
             /// <summary>
@@ -163,7 +163,7 @@ namespace BelnoRel.DLMS {
             {
                 RSHDLC_TYPE hdlc_gettype(byte cw)
                 {
-                    if ((cw & (1)) == 0)
+                    if ((cw & 1) == 0)
                     {
                         return RSHDLC_TYPE.FDLMS_HDLC_TYPE_I;
                     }
@@ -202,8 +202,8 @@ namespace BelnoRel.DLMS {
                     return RSHDLC_TYPE.FDLMS_HDLC_TYPE_UNKNOWN;
                 }
 
-                UInt16 thcs;
-                int retLen = 0;
+                UInt16 fcs;
+                int addrLen = 0;
                 if (rx[0] != 0x7E)//FrameFormat
                 {
                     return false;
@@ -214,8 +214,8 @@ namespace BelnoRel.DLMS {
                 }
                 else
                 {
-                    thcs = RSTools.CalcFcs(rx, 1, (len - 4));
-                    if (rx[len - 2] != thcs / 256 || rx[len - 3] != thcs % 256)
+                    fcs = RSTools.CalcFcs(rx, 1, len - 4);
+                    if (rx[len - 2] != fcs / 256 || rx[len - 3] != fcs % 256)
                     {
                         throw new Exception("HDLC_ERROR_FCS!");
                     }
@@ -228,7 +228,7 @@ namespace BelnoRel.DLMS {
                             {
                                 throw new Exception("HDLC_ERROR_ADDRESS!");
                             }
-                            retLen = 2;
+                            addrLen = 2;
                         }
                         else if ((rx[5] & 1) == 1)
                         {
@@ -236,7 +236,7 @@ namespace BelnoRel.DLMS {
                             {
                                 if (this.PhysicalAddr == (((rx[4] >> 1) * 256 + rx[5]) >> 1))
                                 {
-                                    retLen = 3;
+                                    addrLen = 3;
                                 }
                                 else
                                 {
@@ -245,7 +245,7 @@ namespace BelnoRel.DLMS {
                             }
                             else if (this.LogicalAddr == (rx[4] >> 1) && this.PhysicalAddr == (rx[5] >> 1))
                             {
-                                retLen = 3;
+                                addrLen = 3;
                             }
                             else
                             {
@@ -254,26 +254,26 @@ namespace BelnoRel.DLMS {
                         }
                         else if (this.LogicalAddr == (((rx[4] >> 1) * 256 + rx[5]) >> 1) && this.PhysicalAddr == (((rx[6] >> 1) * 256 + rx[7]) >> 1))
                         {
-                            retLen = 5;
+                            addrLen = 5;
                         }
                         else
                         {
                             throw new Exception("HDLC_ERROR_ADDRESS!");
                         }
-                        this.CW = rx[retLen + 3];
-                        if (len == retLen + 7)
+                        this.CW = rx[addrLen + 3];
+                        if (len == addrLen + 7)
                         {
                             this.DataLen = 0;
                         }
                         else
                         {
-                            this.DataLen = len - retLen - 7 - 2;
+                            this.DataLen = len - addrLen - 7 - 2;
                         }
                         if (this.DataLen < 0 || this.DataLen > this.Data.Length)
                         {
                             throw new Exception("HDLC_ERROR_LENGTH!");
                         }
-                        Buffer.BlockCopy(rx, retLen + 6, this.Data, 0, this.DataLen);
+                        Buffer.BlockCopy(rx, addrLen + 6, this.Data, 0, this.DataLen);
                         this.FType = (byte)hdlc_gettype(this.CW);
                         return true;
                     }
