@@ -318,7 +318,7 @@ namespace BelnoRel.DLMS {
             Array.Clear(this.m_linkTX, 0, this.m_linkTX.Length);
             txLen = this.m_hdlc.build(this.m_linkTX);
             this.link_hdlc_comm(this.m_linkTX, txLen, this.m_linkRX, this.WaitTimeout);
-            if (this.m_hdlc.FType != 6)
+            if (this.m_hdlc.FType != (byte)RSHDLC_TYPE.FDLMS_HDLC_TYPE_UA)
             {
                 throw new Exception("HDLC_ERROR_RESPONSED");
             }
@@ -337,7 +337,7 @@ namespace BelnoRel.DLMS {
             Array.Clear(this.m_linkTX, 0, this.m_linkTX.Length);
             txLen = this.m_hdlc.build(this.m_linkTX);
             this.link_hdlc_comm(this.m_linkTX, txLen, this.m_linkRX, this.WaitTimeout);
-            if (this.m_hdlc.FType != 6 && this.m_hdlc.FType != 5)
+            if (this.m_hdlc.FType != (byte)RSHDLC_TYPE.FDLMS_HDLC_TYPE_UA && this.m_hdlc.FType != (byte)RSHDLC_TYPE.FDLMS_HDLC_TYPE_DISC)
             {
                 throw new Exception("HDLC_ERROR_RESPONSED");
             }
@@ -366,7 +366,7 @@ namespace BelnoRel.DLMS {
         }
 
         /// <summary>
-        /// 函数，通过链路层发送并接收APDU。如果通讯是复合APDU【长报文】则启动copsem层连续通讯。
+        /// 函数，通过链路层发送并接收APDU。如果通讯是复合APDU【长报文】则启动cosem层连续通讯。
         /// </summary>
         /// <param name="tx"></param>
         /// <param name="len"></param>
@@ -389,11 +389,11 @@ namespace BelnoRel.DLMS {
             int wrapper()
             {
                 int rxLen = 0, txLen = 0, wcnt = 0;
-                int hdlcLen=0;
+                int gatewayLen=0;
 
                 if (this.UseGateway == true)
                 {
-                    hdlcLen = 3 + this.GatewayAddr.Length;
+                    gatewayLen = 3 + this.GatewayAddr.Length;
                 }
                 this.m_linkTX[0] = 0x00;
                 this.m_linkTX[1] = 0x01;
@@ -401,16 +401,16 @@ namespace BelnoRel.DLMS {
                 this.m_linkTX[3] = (byte)(ClientAddr % 256);
                 this.m_linkTX[4] = (byte)(LogicalAddr / 256);
                 this.m_linkTX[5] = (byte)(LogicalAddr % 256);
-                this.m_linkTX[6] = (byte)((len + hdlcLen) / 256);
-                this.m_linkTX[7] = (byte)((len + hdlcLen) % 256);
+                this.m_linkTX[6] = (byte)((len + gatewayLen) / 256);
+                this.m_linkTX[7] = (byte)((len + gatewayLen) % 256);
                 if (this.UseGateway == true)
                 {
                     this.m_linkTX[8] = 0xE6;
                     this.m_linkTX[9] = (byte)this.GatewayID;
                     this.m_linkTX[10] = (byte)this.GatewayAddr.Length;
                     Buffer.BlockCopy(Encoding.ASCII.GetBytes(this.GatewayAddr), 0, this.m_linkTX, 11, this.GatewayAddr.Length);
-                    Buffer.BlockCopy(tx, 0, this.m_linkTX, 8 + hdlcLen, len);
-                    txLen += len + 8 + hdlcLen;
+                    Buffer.BlockCopy(tx, 0, this.m_linkTX, 8 + gatewayLen, len);
+                    txLen += len + 8 + gatewayLen;
                 }
                 else
                 {
@@ -435,7 +435,7 @@ namespace BelnoRel.DLMS {
 
                     //判断是否成功得到一个完整的报文
                     int dataLen = this.m_linkRX[6] * 256 + this.m_linkRX[7];
-                    if (rxLen - 8 == dataLen && (dataLen < hdlcLen || dataLen - hdlcLen > rx.Length))
+                    if (rxLen - 8 == dataLen && (dataLen < gatewayLen || dataLen - gatewayLen > rx.Length))
                     {
                         throw new Exception("MAC_ERROR_RESPONSED");
                     }
@@ -447,12 +447,12 @@ namespace BelnoRel.DLMS {
                     }
                     else
                     {
-                        Buffer.BlockCopy(this.m_linkRX, 8 + hdlcLen, rx, 0, dataLen - hdlcLen);
+                        Buffer.BlockCopy(this.m_linkRX, 8 + gatewayLen, rx, 0, dataLen - gatewayLen);
                         if (this.OnComm != null)
                         {
                             this.OnComm(this, false, this.m_linkRX, rxLen);
                         }
-                        return dataLen - hdlcLen;
+                        return dataLen - gatewayLen;
                     }
                 }
                 throw new Exception("MAC_ERROR_WAITTIMEOUT");
@@ -724,7 +724,6 @@ namespace BelnoRel.DLMS {
             try
             {
                 int len = 0;
-                RSCosemObject.GetOBISBytes(cosem.OBIS);
                 Buffer.BlockCopy(new byte[] { 0xC0, 0x01, 0x81 }, 0, this.m_apduTX, 0, 3);
                 this.m_apduTX[3] = (byte)(cosem.ClassID / 256);
                 this.m_apduTX[4] = (byte)(cosem.ClassID % 256);
@@ -777,7 +776,7 @@ namespace BelnoRel.DLMS {
                         {
                             break;
                         }
-                        byte continousFlag = this.m_apduRX[3];
+                        byte lastBlock = this.m_apduRX[3];
                         byte[] invokeID = new byte[4];
                         Buffer.BlockCopy(m_apduRX, 4, invokeID, 0, 4);
                         int tLen = len - 10;
@@ -792,7 +791,7 @@ namespace BelnoRel.DLMS {
 
                         }
                         Buffer.BlockCopy(this.m_apduRX, 10, cosem.DataRegion, cosem.DataRegionLen - tLen, tLen);
-                        if (continousFlag == 1)
+                        if (lastBlock == 1)
                         {
                             break;
                         }
@@ -853,7 +852,6 @@ namespace BelnoRel.DLMS {
 
                 foreach (RSCosemObject cosem in cosemList)
                 {
-                    RSCosemObject.GetOBISBytes(cosem.OBIS);
                     this.m_apduTX[len + 0] = (byte)(cosem.ClassID / 256);
                     this.m_apduTX[len + 1] = (byte)(cosem.ClassID % 256);
                     Buffer.BlockCopy(RSCosemObject.GetOBISBytes(cosem.OBIS), 0, this.m_apduTX, len + 2, 6);
@@ -898,7 +896,7 @@ namespace BelnoRel.DLMS {
                             }
                             else if (this.m_apduRX[len] == 0)
                             {
-                                retLen = rValue.BufferToData(this.m_apduRX.Skip(len + 1).Take(this.m_apduRX.Length).ToArray());
+                                retLen = rValue.BufferToData(this.m_apduRX.Skip(len + 1).ToArray());
                                 if (retLen <= 1)
                                 {
                                     throw new Exception("COSEM GET with list responsed failed! data format error!");
@@ -909,7 +907,7 @@ namespace BelnoRel.DLMS {
                                 {
                                     cosem.DataRegion = new byte[cosem.DataRegionLen + 4];
                                 }
-                                System.Buffer.BlockCopy(this.m_apduRX, len + 1, cosem.DataRegion, 0, retLen);
+                                Buffer.BlockCopy(this.m_apduRX, len + 1, cosem.DataRegion, 0, retLen);
                                 len = len + retLen + 1;
 
                             }
@@ -955,7 +953,6 @@ namespace BelnoRel.DLMS {
             {
                 int len = 0;
 
-                RSCosemObject.GetOBISBytes(cosem.OBIS);
                 Buffer.BlockCopy(new byte[] { 0xC1, 0x01, 0x81 }, 0, this.m_apduTX, 0, 3);
                 this.m_apduTX[3] = (byte)(cosem.ClassID / 256);
                 this.m_apduTX[4] = (byte)(cosem.ClassID % 256);
@@ -1027,7 +1024,6 @@ namespace BelnoRel.DLMS {
             {
                 int len = 0;
 
-                RSCosemObject.GetOBISBytes(cosem.OBIS);
                 Buffer.BlockCopy(new byte[] { 0xC3, 0x01, 0x81 }, 0, this.m_apduTX, 0, 3);
                 this.m_apduTX[3] = (byte)(cosem.ClassID / 256);
                 this.m_apduTX[4] = (byte)(cosem.ClassID % 256);
