@@ -61,9 +61,9 @@ namespace BelnoRel.DLT645
                     { // check sum error
                         // On a bad checksum, everything up to and including that frame is dropped,
                         // leading noise too, and the scan starts again on what is left.
-                        int iTmp = m_rxBuf[i + 9] + 12;
-                        Buffer.BlockCopy(m_rxBuf, i + iTmp, m_rxBuf, 0, m_rxLen - (i + iTmp));
-                        m_rxLen -= (i + iTmp);
+                        int iPkgLen = m_rxBuf[i + 9] + 12;
+                        Buffer.BlockCopy(m_rxBuf, i + iPkgLen, m_rxBuf, 0, m_rxLen - (i + iPkgLen));
+                        m_rxLen -= (i + iPkgLen);
                         Array.Clear(m_rxBuf, m_rxLen, BUFFER_SIZE - m_rxLen);
                         return has645();
                     }
