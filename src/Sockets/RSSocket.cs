@@ -224,7 +224,7 @@ namespace BelnoRel.Sockets
         /// Disposes the three preallocated event args; called after the base close, so the socket
         /// is unusable afterwards.
         /// </summary>
-        private void close()
+        private void disposeEventArgs()
         {
             m_sendEventArg.Dispose();
             m_recvEventArg.Dispose();
@@ -255,19 +255,19 @@ namespace BelnoRel.Sockets
         {
             this.EnabledDataReceived = false;
             base.Close();
-            this.close();
+            this.disposeEventArgs();
         }
         new public void Close(int timeout)
         {
             this.EnabledDataReceived = false;
             base.Close(timeout);
-            this.close();
+            this.disposeEventArgs();
         }
         protected override void Dispose(bool disposing)
         {
             this.EnabledDataReceived = false;
             base.Dispose(disposing);
-            this.close();
+            this.disposeEventArgs();
         }
         /// <summary>
         /// Same 20 ms polling as the serial wait, with the polling thread paused so OnDataEvent

@@ -117,7 +117,6 @@ namespace BelnoRel.Sockets
         {
             // Defaults to the first local address on port 2020; Start replaces it.
             this.LocalEndPoint = new IPEndPoint(Dns.GetHostEntry(System.Environment.MachineName).AddressList[0], 2020);
-            IPAddress[] mIpAd = (Dns.GetHostEntry(System.Environment.MachineName)).AddressList; //获取本机IP地址
             m_tokenList = new Dictionary<RSUserToken, RSUserToken>(100);
             m_acceptList = new List<SocketAsyncEventArgs>();
             m_recvfromList = new List<SocketAsyncEventArgs>();
@@ -503,7 +502,7 @@ namespace BelnoRel.Sockets
             return true;
         }
         ///<summary>
-        ///关闭指定RCSUserToken的连接
+        ///关闭指定RSUserToken的连接
         ///</summary>
         public void CloseSocket(RSUserToken token)
         {
