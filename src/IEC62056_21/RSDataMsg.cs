@@ -37,10 +37,10 @@ namespace BelnoRel.IEC62056_21
             {
                 string s;
                 string valstr;
-                string diu;
+                string distr;
                 string unitstr;
                 s = "";
-                diu = "";
+                distr = "";
                 valstr = "";
                 unitstr = "";
                 bkleft = line.IndexOf('(');
@@ -56,7 +56,7 @@ namespace BelnoRel.IEC62056_21
                     return;
                 }
                 s = line.Substring(0, bkright + 1);
-                diu = line.Substring(0, bkleft);
+                distr = line.Substring(0, bkleft);
                 valstr = line.Substring(bkleft + 1, bkright - bkleft - 1);
                 // Text after the first '*' inside the brackets is the unit; "(123.4*kWh)" gives
                 // value "123.4" and unit "kWh".
@@ -69,10 +69,10 @@ namespace BelnoRel.IEC62056_21
                 // A group with nothing before '(' continues the previous item, so its whole
                 // "(...)" text is appended to the last value; with no item yet it starts one with
                 // an empty identifier.
-                if (diu.Length > 0 || m_value.Count == 0)
+                if (distr.Length > 0 || m_value.Count == 0)
                 {
                     m_data.Add(s);
-                    m_di.Add(diu);
+                    m_di.Add(distr);
                     m_value.Add(valstr);
                     m_unit.Add(unitstr);
                 }
